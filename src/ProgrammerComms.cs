@@ -398,7 +398,7 @@ namespace QFWizard
             DialogResult = DialogResult.Cancel;
             // The reply to this comment line is checked for "Programmer locked." before anything
             // else is sent.
-            var TestComment = new CommandAndExpectedResponse("; Send a comment to see if the programmer is locked\r\n", "\r\n[NO MEDIA]>", "Test");
+            var TestComment = new CommandAndExpectedResponse("; Send a comment to see if the programmer is locked\r\n", "\r\n[NO MEDIA]>", 1000, CommandAndExpectedResponse.eKeyType.KEY, "Test");
             string ResponseString = "";
             try
             {
@@ -815,8 +815,7 @@ namespace QFWizard
             timer.Enabled = false;
             timer.Stop();
             timer = null;
-            if (ProgrammerPort != null)
-                if (ProgrammerPort.IsOpen)
+            if (ProgrammerPort != null && ProgrammerPort.IsOpen)
                 {
                     txtConsole.Text += "\r\nQuickFlash Programmer Detected!\r\n";
 					Application.DoEvents();
