@@ -340,6 +340,7 @@ namespace QFWizard
         /// Builds a fresh command list on every read, in the order the board must run them: format,
         /// partition, copy images, power up, scan, program, power down, lock.
         /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
         public List<ConsoleCommand> Commands
         {
             get
