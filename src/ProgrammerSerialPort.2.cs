@@ -95,6 +95,10 @@ namespace QFWizard
                     pProgrammerConnected = false;
                     ClosePortGracefully();                                        
                     String[] PortNames = SerialPort.GetPortNames();             
+                    // With no ports the loop below never waits, so this wait paces the search and
+                    // lets Dispose through.
+                    if ((PortNames.Length == 0) && (DieThreadDie.WaitOne(1000) == true))
+                        return;
                     foreach (String PortName in PortNames)
                     {
                         // The one second wait paces probing between ports and also serves as the
@@ -155,11 +159,11 @@ namespace QFWizard
                                     ReceivedIndex = 0;
                                     if (PortName == "COM3")
                                         ReceivedIndex = 0;
+                                    NewPromptReceived.Reset();
                                     _port.Write("\r\n");
                                     // The prompt must arrive within 100 ms of sending CRLF, or the
                                     // port is treated as not being the programmer.
-                                    Thread.Sleep(100);
-                                    if (ReceivedData.Contains("[NO MEDIA]>") == true)
+                                    if (NewPromptReceived.WaitOne(100) == true)
                                     {
 
                                         SetFormText("QuickFlash Programmer Console - " + PortName);
@@ -213,9 +217,9 @@ namespace QFWizard
                         Boolean PortFails = false;
                         try
                         {
+                            NewPromptReceived.Reset();
                             _port.Write("\r\n");
-                            Thread.Sleep(100);
-                            if (ReceivedData.Contains("[NO MEDIA]>") == true)
+                            if (NewPromptReceived.WaitOne(100) == true)
                             {
                                 if (pProgrammerConnected == false)
                                 {

@@ -108,6 +108,10 @@ namespace QFWizard
 
                     // Load the COM port options
                     string[] PortNames = SerialPort.GetPortNames();
+                    // With no ports the loop below never waits, so this wait paces the search and
+                    // lets Dispose through.
+                    if (PortNames.Length == 0 && DieThreadDie.WaitOne(PingTimeout))
+                        return;
                     Thread th;
                     foreach (string PortName in PortNames)
                     {
@@ -171,9 +175,9 @@ namespace QFWizard
 
                                     // Sends ENTER and gives the board 100 ms to echo its prompt;
                                     // only a port that answers with the no-media prompt is kept.
+                                    NewPromptReceived.Reset();
                                     _port.Write("\r\n");
-                                    System.Threading.Thread.Sleep(100);
-                                    if (ReceivedData.Contains("[NO MEDIA]>"))
+                                    if (NewPromptReceived.WaitOne(100))
                                     {
                                         SetFormText("QuickFlash Programmer Console - " + PortName);
                                         pProgrammerConnected = true;
@@ -234,9 +238,9 @@ namespace QFWizard
                     bool Fail = false;
                     try
                     {
+                        NewPromptReceived.Reset();
                         _port.Write("\r\n");
-                        System.Threading.Thread.Sleep(100);
-                        if (ReceivedData.Contains("[NO MEDIA]>"))
+                        if (NewPromptReceived.WaitOne(100))
                         { // We have successfully RXED the echo of ENTER (\r\n) therefore connection still OK
                             if (!pProgrammerConnected)
                             {

@@ -59,7 +59,12 @@ namespace QFWizard
         #endregion
 
         #region Private Variables
-        private ConfigurationFile ConfigFile = null;
+        /// <summary>
+        /// The configuration to run. While it is set, the worker runs it on each pass once the
+        /// programmer is connected, so the caller clears it from its ConfigurationCompleted
+        /// handler.
+        /// </summary>
+        public ConfigurationFile ConfigFile = null;
         private string ReceivedData = "";
         private string ProgrammerResponse = "";
         private int ReceivedIndex = 0;
@@ -824,14 +829,31 @@ namespace QFWizard
 
         private void SetConsoleText(string Text)
         {
+            if (txtConsole.InvokeRequired)
+                txtConsole.Invoke(new Action<string>(SetConsoleText), Text);
+            else
+            {
+                txtConsole.Text = Text;
+                txtConsole.SelectionStart = txtConsole.TextLength;
+                txtConsole.ScrollToCaret();
+            }
         }
        
         private void AppendConsoleText(string Text)
         {
+            if (txtConsole.InvokeRequired)
+                txtConsole.Invoke(new Action<string>(AppendConsoleText), Text);
+            else
+            {
+                txtConsole.Text += Text;
+                txtConsole.SelectionStart = txtConsole.TextLength;
+                txtConsole.ScrollToCaret();
+            }
         }
        
         /// <summary>
-        /// Re-invokes itself on the UI thread, then shows the modal password dialog there and
+        /// Re-invokes itself on the UI thread of the console box the session was given (the session
+        /// form is never shown and has no handle), then shows the modal password dialog there and
         /// signals the worker when the dialog closes. The event is reset before the UI-thread call,
         /// so the worker cannot read a signal left over from an earlier prompt.
         /// </summary>
@@ -841,7 +863,7 @@ namespace QFWizard
             {
                 WaitForLockedQueryResponse.Reset();
                 Action SetConsoleAction = new Action(InvokeProgrammerLockedQuery);
-                this.Invoke(SetConsoleAction, new object[] { });
+                txtConsole.Invoke(SetConsoleAction, new object[] { });
             }
             else
             {

@@ -138,14 +138,16 @@ namespace System.IO.Ports
             Output.Flush();
         }
 
+        /// <summary>The port counts as closed even when flushing to a device that has gone throws.</summary>
         public void Close()
         {
-            if (Input != null)
-                Input.Dispose();
-            if (Output != null)
-                Output.Dispose();
+            FileStream In = Input, Out = Output;
             Input = null;
             Output = null;
+            if (In != null)
+                In.Dispose();
+            if (Out != null)
+                Out.Dispose();
         }
 
         public void Dispose()

@@ -40,7 +40,7 @@ public class ProgrammerCommsTests
         }
     }
 
-    static ConfigurationFile ReadExample()
+    public static ConfigurationFile ReadExample()
     {
         using (var Reader = File.OpenRead(Example))
             return (ConfigurationFile)new XmlSerializer(typeof(ConfigurationFile)).Deserialize(Reader);

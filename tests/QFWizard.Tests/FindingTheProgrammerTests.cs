@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+using QFWizard;
+
+public class FindingTheProgrammerTests
+{
+    static void WaitUntil(Func<bool> Condition, int Seconds = 15)
+    {
+        var Deadline = DateTime.UtcNow.AddSeconds(Seconds);
+        while (!Condition() && DateTime.UtcNow < Deadline)
+            Thread.Sleep(50);
+    }
+
+    /// <summary>Connects once, disconnects once after the stand-in stops, then Dispose returns.</summary>
+    static void ReportsEachChangeOnce<T>(Func<T> Create, Action<T, Action, Action> Subscribe) where T : IDisposable
+    {
+        int Connected = 0, Disconnected = 0;
+        T Port;
+        using (new StandInProgrammer())
+        {
+            Port = Create();
+            Subscribe(Port, () => Connected++, () => Disconnected++);
+            WaitUntil(() => Connected > 0);
+            Thread.Sleep(2500);
+            Assert.Equal(new[] { 1, 0 }, new[] { Connected, Disconnected });
+        }
+        WaitUntil(() => Disconnected > 0);
+        Thread.Sleep(2500);
+        Assert.Equal(new[] { 1, 1 }, new[] { Connected, Disconnected });
+        Assert.True(Task.Run(() => Port.Dispose()).Wait(10000), "Dispose did not return");
+    }
+
+    [Fact]
+    public void ProgrammerSerialPortReportsEachChangeOnce()
+    {
+        ReportsEachChangeOnce(() => new ProgrammerSerialPort(), (Port, OnConnected, OnDisconnected) =>
+        {
+            Port.ProgrammerConnectedEvent += OnConnected;
+            Port.ProgrammerDisconnectedEvent += OnDisconnected;
+        });
+    }
+
+    [Fact]
+    public void ProgrammerSerialPortOldReportsEachChangeOnce()
+    {
+        ReportsEachChangeOnce(() => new ProgrammerSerialPortOld(), (Port, OnConnected, OnDisconnected) =>
+        {
+            Port.ProgrammerConnectedEvent += OnConnected;
+            Port.ProgrammerDisconnectedEvent += OnDisconnected;
+        });
+    }
+
+    /// <summary>
+    /// Runs the example configuration through a session given a console box on a UI thread of its
+    /// own; Answer handles any dialog. Returns every text the box showed.
+    /// </summary>
+    static List<string> RunSession(Action Answer)
+    {
+        TextBox Box = null;
+        var Shown = new List<string>();
+        var Ready = new ManualResetEvent(false);
+        var UIThread = new Thread(() =>
+        {
+            var Window = new Form();
+            Box = new TextBox { Multiline = true, Dock = DockStyle.Fill };
+            Box.TextChanged += (sender, e) => Shown.Add(Box.Text);
+            Window.Controls.Add(Box);
+            Window.Shown += (sender, e) => Ready.Set();
+            Application.Run(Window);
+        });
+        UIThread.SetApartmentState(ApartmentState.STA);
+        UIThread.Start();
+        Assert.True(Ready.WaitOne(10000));
+
+        var Session = new ProgrammerSession(Box);
+        var Completed = new ManualResetEvent(false);
+        Session.ConfigurationCompleted += () => { Session.ConfigFile = null; Completed.Set(); };
+        WaitUntil(() => Session.ProgrammerConnected);
+        Session.ConfigFile = ProgrammerCommsTests.ReadExample();
+        Answer();
+        Assert.True(Completed.WaitOne(30000), "ConfigurationCompleted never came");
+        Assert.Equal("Configuration Complete!", Session.ConfigurationResult);
+        Assert.True(Session.ConfigurationOK);
+        Session.Close();
+        Box.Invoke(new Action(() => Box.FindForm().Close()));
+        return Shown;
+    }
+
+    [Fact]
+    public void SessionRunsTheConfigurationAndShowsItInTheConsole()
+    {
+        using (var Programmer = new StandInProgrammer())
+        {
+            var Shown = RunSession(() => { });
+            Assert.Equal("recorded: vpump on | vjtag 3.3 | vddl on | delay 200 | device 1 | program using 0 | vjtag off | vddl off", Programmer.WaitFor("recorded: "));
+            foreach (var Command in new[] { "repartition 2", "record start", "vpump on", "vjtag 3.3", "vddl on", "delay 200", "device 1", "program using 0" })
+                Assert.Contains(Shown, Text => Text.EndsWith(Command + "\r\n"));
+        }
+    }
+
+    [Fact]
+    public void SessionUnlocksALockedProgrammerWithThePassword()
+    {
+        using (var Programmer = new StandInProgrammer("--password", "secret"))
+        {
+            RunSession(() => RunningProgram.Answer("btnUnlock", "secret"));
+            Programmer.WaitFor("recorded: ");
+        }
+    }
+}
