@@ -56,15 +56,15 @@ namespace QFWizard
         public bool ProgrammerConnected { get { if (_port != null) { return _port.IsOpen; } else { return false; } } }
         public string ConfigurationResult = "";
         public bool ConfigurationOK = false;
-        #endregion
-
-        #region Private Variables
         /// <summary>
         /// The configuration to run. While it is set, the worker runs it on each pass once the
         /// programmer is connected, so the caller clears it from its ConfigurationCompleted
         /// handler.
         /// </summary>
         public ConfigurationFile ConfigFile = null;
+        #endregion
+
+        #region Private Variables
         private string ReceivedData = "";
         private string ProgrammerResponse = "";
         private int ReceivedIndex = 0;

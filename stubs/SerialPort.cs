@@ -11,7 +11,7 @@ namespace System.IO.Ports
 {
     public class SerialPort : IDisposable
     {
-        public const int InfiniteTimeout = -1;
+        private const int InfiniteTimeout = -1;
         public int BaudRate = 9600;
         public int DataBits = 8;
         public Handshake Handshake = Handshake.None;

@@ -8,13 +8,6 @@ using QFWizard;
 
 public class FindingTheProgrammerTests
 {
-    static void WaitUntil(Func<bool> Condition, int Seconds = 15)
-    {
-        var Deadline = DateTime.UtcNow.AddSeconds(Seconds);
-        while (!Condition() && DateTime.UtcNow < Deadline)
-            Thread.Sleep(50);
-    }
-
     /// <summary>Connects once, disconnects once after the stand-in stops, then Dispose returns.</summary>
     static void ReportsEachChangeOnce<T>(Func<T> Create, Action<T, Action, Action> Subscribe) where T : IDisposable
     {
@@ -24,11 +17,11 @@ public class FindingTheProgrammerTests
         {
             Port = Create();
             Subscribe(Port, () => Connected++, () => Disconnected++);
-            WaitUntil(() => Connected > 0);
+            RunningProgram.WaitUntil(() => Connected > 0);
             Thread.Sleep(2500);
             Assert.Equal(new[] { 1, 0 }, new[] { Connected, Disconnected });
         }
-        WaitUntil(() => Disconnected > 0);
+        RunningProgram.WaitUntil(() => Disconnected > 0);
         Thread.Sleep(2500);
         Assert.Equal(new[] { 1, 1 }, new[] { Connected, Disconnected });
         Assert.True(Task.Run(() => Port.Dispose()).Wait(10000), "Dispose did not return");
@@ -79,7 +72,7 @@ public class FindingTheProgrammerTests
         var Session = new ProgrammerSession(Box);
         var Completed = new ManualResetEvent(false);
         Session.ConfigurationCompleted += () => { Session.ConfigFile = null; Completed.Set(); };
-        WaitUntil(() => Session.ProgrammerConnected);
+        RunningProgram.WaitUntil(() => Session.ProgrammerConnected);
         Session.ConfigFile = ProgrammerCommsTests.ReadExample();
         Answer();
         Assert.True(Completed.WaitOne(30000), "ConfigurationCompleted never came");

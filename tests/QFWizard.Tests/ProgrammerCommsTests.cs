@@ -12,13 +12,6 @@ public class ProgrammerCommsTests
 {
     static readonly string Example = Path.Combine(StandInProgrammer.Root, "examples", "config.xml");
 
-    static void WaitUntil(Func<bool> Condition, int Seconds = 10)
-    {
-        var Deadline = DateTime.UtcNow.AddSeconds(Seconds);
-        while (!Condition() && DateTime.UtcNow < Deadline)
-            Thread.Sleep(50);
-    }
-
     [Fact]
     public void ConsoleSendsTypedKeysAndShowsTheEcho()
     {
@@ -26,14 +19,14 @@ public class ProgrammerCommsTests
         {
             var Program = new RunningProgram(StandInProgrammer.Path);
             var Form = RunningProgram.WaitForForm<ProgrammerComms>();
-            WaitUntil(() => RunningProgram.Text(Form.ConsoleTextBox).Contains("Detected!"));
+            RunningProgram.WaitUntil(() => RunningProgram.Text(Form.ConsoleTextBox).Contains("Detected!"));
             foreach (var Key in new[] { "r", "e", "p", "a", "r", "t", "i", "t", "i", "o", "n", " ", "1", "2", "{BACKSPACE}", "{ENTER}" })
             {
                 RunningProgram.Type(Form, Key);
                 Thread.Sleep(100);
             }
             Assert.Equal("received: repartition 1", Programmer.WaitFor("received: r"));
-            WaitUntil(() => RunningProgram.Text(Form.ConsoleTextBox).EndsWith("Successful!\r\n[NO MEDIA]>"));
+            RunningProgram.WaitUntil(() => RunningProgram.Text(Form.ConsoleTextBox).EndsWith("Successful!\r\n[NO MEDIA]>"));
             Assert.EndsWith("[NO MEDIA]>repartition 1\r\nRepartitioning Flash... Flash Operation Successful!\r\n[NO MEDIA]>", RunningProgram.Text(Form.ConsoleTextBox));
             Form.Invoke(new Action(Form.Close));
             Assert.Equal(0, Program.WaitForExit());

@@ -84,6 +84,13 @@ sealed class RunningProgram
         return ExitCode;
     }
 
+    public static void WaitUntil(Func<bool> Condition, int Seconds = 15)
+    {
+        var Deadline = DateTime.UtcNow.AddSeconds(Seconds);
+        while (!Condition() && DateTime.UtcNow < Deadline)
+            Thread.Sleep(50);
+    }
+
     /// <summary>The first shown form that Match accepts, once it is up.</summary>
     public static Form WaitForForm(Func<Form, bool> Match, int Seconds = 30)
     {
