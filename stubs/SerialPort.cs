@@ -22,7 +22,6 @@ namespace System.IO.Ports
 
         private readonly string PortName;
         private FileStream Input, Output;
-        private Thread Reader;
         private readonly StringBuilder Received = new StringBuilder();
 
         public SerialPort(string portName)
@@ -43,8 +42,7 @@ namespace System.IO.Ports
                 throw new IOException("The port '" + PortName + "' does not exist.");
             Input = new FileStream(PortName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
             Output = new FileStream(PortName, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
-            Reader = new Thread(ReadLoop) { IsBackground = true, Name = PortName + " Reader" };
-            Reader.Start(Input);
+            new Thread(ReadLoop) { IsBackground = true, Name = PortName + " Reader" }.Start(Input);
         }
 
         [StructLayout(LayoutKind.Sequential)]
