@@ -282,6 +282,8 @@ namespace QFWizard
                                     {
                                         this.ProgrammerConnectedEvent();
                                     }
+                                    // The first port that answers is kept; the rest are not probed.
+                                    break;
                                 }
                                 catch (Exception ex)
                                 {
@@ -387,7 +389,7 @@ namespace QFWizard
                                 string Cmd = "repartition " + ConfigFile.Devices.Count().ToString() + "\r\n";
                                 // Console contents saved here so they can be restored after steps
                                 // whose echoed text should not remain.
-                                string ConsoleTextAfterSend = txtConsole.Text;
+                                string ConsoleTextAfterSend = (string)txtConsole.Invoke(new Func<string>(() => txtConsole.Text));
                                 AppendConsoleText(Cmd);
                                 if (SendCommandGetResponse(_port, Cmd, ref ProgrammerResponse, ref ConfigurationResult, 1000) == false)
                                 {
@@ -430,7 +432,9 @@ namespace QFWizard
                                                 {
                                                     // Timeout
                                                     ConfigurationFinished("Reformat Timed Out!");
-                                                    continue;
+                                                    ExitLoop = true;
+                                                    Break = true;
+                                                    break;
                                                 }
                                                 if (ProgrammerResponse.Contains("The Programmer has been reformatted and is now unlocked."))
                                                 {
@@ -667,6 +671,7 @@ namespace QFWizard
                                 // Devices with no image are skipped. Device i is selected as
                                 // "device i+1" and programmed from partition i, for example device
                                 // 2 from partition 1.
+                                bool ProgramFailed = false;
                                 for (int i = 0; i < ConfigFile.Devices.Count(); i++)
                                 {
                                     if (ConfigFile.Devices[i].Image != null)
@@ -680,9 +685,9 @@ namespace QFWizard
                                         {
                                             // Timeout
                                             ConfigurationFinished("'device " + (i + 1).ToString() + "' Response Timed Out!");
-                                            // This only moves on to the next device; unlike the
-                                            // other steps, a timeout here does not end the run.
-                                            continue;
+                                            // Like the other steps, a timeout here ends the run.
+                                            ProgramFailed = true;
+                                            break;
                                         }
                                         SetConsoleText(ConsoleTextAfterSend);
                                         NewPromptReceived.Reset();
@@ -692,11 +697,13 @@ namespace QFWizard
                                         {
                                             // Timeout
                                             ConfigurationFinished("'program using " + i.ToString() + "' Response Timed Out!");
-                                            continue;
+                                            ProgramFailed = true;
+                                            break;
                                         }
                                         SetConsoleText(ConsoleTextAfterSend);
                                     }
                                 }
+                                if (ProgramFailed == true) { continue; }
                                 // Supplies are turned off at the end of the recorded sequence.
                                 // vpump is switched off for OFF and for CHECK_FIRST, and left on
                                 // only for ON.

@@ -49,9 +49,10 @@ public class FindingTheProgrammerTests
 
     /// <summary>
     /// Runs the example configuration through a session given a console box on a UI thread of its
-    /// own; Answer handles any dialog. Returns every text the box showed.
+    /// own; Answer handles any dialog and OnShown sees each text the box shows, on its thread. The
+    /// run must complete once, with Expected. Returns every text the box showed.
     /// </summary>
-    static List<string> RunSession(Action Answer)
+    static List<string> RunSession(Action Answer, string Expected = "Configuration Complete!", Action<string> OnShown = null)
     {
         TextBox Box = null;
         var Shown = new List<string>();
@@ -60,7 +61,7 @@ public class FindingTheProgrammerTests
         {
             var Window = new Form();
             Box = new TextBox { Multiline = true, Dock = DockStyle.Fill };
-            Box.TextChanged += (sender, e) => Shown.Add(Box.Text);
+            Box.TextChanged += (sender, e) => { Shown.Add(Box.Text); if (OnShown != null) OnShown(Box.Text); };
             Window.Controls.Add(Box);
             Window.Shown += (sender, e) => Ready.Set();
             Application.Run(Window);
@@ -71,14 +72,15 @@ public class FindingTheProgrammerTests
 
         var Session = new ProgrammerSession(Box);
         var Completed = new ManualResetEvent(false);
-        Session.ConfigurationCompleted += () => { Session.ConfigFile = null; Completed.Set(); };
+        var Results = new List<string>();
+        Session.ConfigurationCompleted += () => { Session.ConfigFile = null; Results.Add(Session.ConfigurationResult); Completed.Set(); };
         RunningProgram.WaitUntil(() => Session.ProgrammerConnected);
         Session.ConfigFile = ProgrammerCommsTests.ReadExample();
         Answer();
         Assert.True(Completed.WaitOne(30000), "ConfigurationCompleted never came");
-        Assert.Equal("Configuration Complete!", Session.ConfigurationResult);
-        Assert.True(Session.ConfigurationOK);
+        Assert.Equal(Expected == "Configuration Complete!", Session.ConfigurationOK);
         Session.Close();
+        Assert.Equal(new[] { Expected }, Results);
         Box.Invoke(new Action(() => Box.FindForm().Close()));
         return Shown;
     }
@@ -103,5 +105,16 @@ public class FindingTheProgrammerTests
             RunSession(() => RunningProgram.Answer("btnUnlock", "secret"));
             Programmer.WaitFor("recorded: ");
         }
+    }
+
+    [Fact]
+    public void SessionStepThatTimesOutEndsTheRun()
+    {
+        using (var Programmer = new StandInProgrammer())
+            RunSession(() => { }, "'device 1' Response Timed Out!", Text =>
+            {
+                if (Text.EndsWith("device 1\r\n"))
+                    Programmer.Signal("STOP");
+            });
     }
 }
