@@ -386,7 +386,7 @@ namespace QFWizard
                         Commands.Add(new ConsoleCommand(ConsoleCommand.eCommand.VPUMP, new object[] {false}));
                         break;
                     // CHECK_FIRST leaves the pump as it is before programming but still switches
-                    // it off afterwards.
+                    // it off afterwards, as ON does.
                     case VPUMP.CHECK_FIRST:
                         break;
                 }
@@ -428,7 +428,7 @@ namespace QFWizard
                     }
                 }
                 // Turn Voltage off after programming
-                if (VPUMPEnabled == VPUMP.OFF || VPUMPEnabled == VPUMP.CHECK_FIRST)
+                if (VPUMPEnabled == VPUMP.ON || VPUMPEnabled == VPUMP.CHECK_FIRST)
                     Commands.Add(new ConsoleCommand(ConsoleCommand.eCommand.VPUMP, new object[] { false }));
 
                 // JTAG is switched off afterwards only if one of the two voltages was turned on.

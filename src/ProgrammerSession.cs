@@ -705,9 +705,9 @@ namespace QFWizard
                                 }
                                 if (ProgramFailed == true) { continue; }
                                 // Supplies are turned off at the end of the recorded sequence.
-                                // vpump is switched off for OFF and for CHECK_FIRST, and left on
-                                // only for ON.
-                                if (ConfigFile.VPUMPEnabled == VPUMP.OFF || ConfigFile.VPUMPEnabled == VPUMP.CHECK_FIRST)
+                                // vpump is switched off for ON and for CHECK_FIRST; for OFF it is
+                                // off already.
+                                if (ConfigFile.VPUMPEnabled == VPUMP.ON || ConfigFile.VPUMPEnabled == VPUMP.CHECK_FIRST)
                                 {
                                     AppendConsoleText("; Turn off VPUMP\r\n[NO MEDIA]>");
                                     ProgrammerResponse = "";

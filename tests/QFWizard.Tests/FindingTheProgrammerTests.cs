@@ -91,7 +91,7 @@ public class FindingTheProgrammerTests
         using (var Programmer = new StandInProgrammer())
         {
             var Shown = RunSession(() => { });
-            Assert.Equal("recorded: vpump on | vjtag 3.3 | vddl on | delay 200 | device 1 | program using 0 | vjtag off | vddl off", Programmer.WaitFor("recorded: "));
+            Assert.Equal("recorded: vpump on | vjtag 3.3 | vddl on | delay 200 | device 1 | program using 0 | vpump off | vjtag off | vddl off", Programmer.WaitFor("recorded: "));
             foreach (var Command in new[] { "repartition 2", "record start", "vpump on", "vjtag 3.3", "vddl on", "delay 200", "device 1", "program using 0" })
                 Assert.Contains(Shown, Text => Text.EndsWith(Command + "\r\n"));
         }

@@ -40,7 +40,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void PumpOnAndOtherVoltageLeaveNothingToSwitchOffAfter()
+    public void PumpOnIsSwitchedOffAfterAndOtherVoltageIsNot()
     {
         var Config = new ConfigurationFile
         {
@@ -60,7 +60,7 @@ public class ScriptTests
             "; Set the instruction register length for device 1 to 8", "irlen 1 8",
             "; Delay 200ms", "delay 200",
             "; Program device 1", "device 1", "program using 0",
-            "record stop", "" }), Config.ConfigurationScript);
+            "vpump off", "record stop", "" }), Config.ConfigurationScript);
     }
 
     [Fact]
