@@ -28,6 +28,10 @@ namespace QFWizard
         /// </summary>
         String Key = "\r\n[NO MEDIA]>";
         ManualResetEvent NewPromptReceived = new ManualResetEvent(false);
+        /// <summary>
+        /// Held by DataReceived, and by the worker while it clears the buffer or drops the port.
+        /// </summary>
+        readonly Object ReceivedLock = new Object();
         Boolean ProgrammerTextResponseRequired = false;
 
         String ErrorString;
@@ -64,7 +68,8 @@ namespace QFWizard
                     _port.DataReceived -= _port_DataReceived;
                     _port.Close();
                     _port.Dispose();
-                    _port = null;
+                    lock (ReceivedLock)
+                        _port = null;
                 }
                 catch
                 {
@@ -155,8 +160,11 @@ namespace QFWizard
                                     _port.DataReceived += _port_DataReceived;
                                     // The buffer is cleared so that only the reply to this CRLF is
                                     // tested for the prompt.
-                                    ReceivedData = "";
-                                    ReceivedIndex = 0;
+                                    lock (ReceivedLock)
+                                    {
+                                        ReceivedData = "";
+                                        ReceivedIndex = 0;
+                                    }
                                     if (PortName == "COM3")
                                         ReceivedIndex = 0;
                                     NewPromptReceived.Reset();
@@ -212,8 +220,11 @@ namespace QFWizard
                     // Keepalive probing runs only while no configuration is loaded.
                     if (this.Configuration == null)
                     {
-                        ReceivedData = "";
-                        ReceivedIndex = 0;
+                        lock (ReceivedLock)
+                        {
+                            ReceivedData = "";
+                            ReceivedIndex = 0;
+                        }
                         Boolean PortFails = false;
                         try
                         {
@@ -256,11 +267,12 @@ namespace QFWizard
         private Boolean pProgrammerConnected = false;
 
         /// <summary>
-        /// Runs on a serial port thread, so these fields are shared with the worker without
-        /// locking.
+        /// Runs on a serial port thread, so it holds ReceivedLock while it uses the fields it
+        /// shares with the worker.
         /// </summary>
         void _port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
+            lock (ReceivedLock)
             if ((this._port != null) && (this._port.IsOpen == true))
             {
                 String NewStuff = _port.ReadExisting();                
@@ -269,9 +281,8 @@ namespace QFWizard
                 while (ReceivedIndex < ReceivedData.Length)
                 {
                     
-                    // Matching restarts from the key's first character on a mismatch, but the
-                    // mismatching character is not rechecked as a new start, so some overlapping
-                    // prefixes can be missed.
+                    // Matching restarts from the key's first character on a mismatch, and the
+                    // mismatching character is checked as a new start.
                     if (ReceivedData[ReceivedIndex++] == Key[KeyIndex++])
                     {
                         if (KeyIndex >= Key.Length)
@@ -305,7 +316,7 @@ namespace QFWizard
                     }
                     else
                     {
-                        KeyIndex = 0;
+                        KeyIndex = (ReceivedData[ReceivedIndex - 1] == Key[0]) ? 1 : 0;
                     }
                 }
             }

@@ -39,6 +39,11 @@ namespace QFWizard
         int KeyIndex = 0;
 
         ManualResetEvent NewPromptReceived = new ManualResetEvent(false);
+        /// <summary>
+        /// Held by the receive handler, and by the worker while it clears the buffer or drops the
+        /// port, since the handler runs on the port's own thread.
+        /// </summary>
+        readonly object ReceivedLock = new object();
 
         bool ProgrammerTextResponseRequired = false;
         string ErrorString;
@@ -78,7 +83,8 @@ namespace QFWizard
                     _port.DataReceived -= _port_DataReceived;
                     _port.Close();
                     _port.Dispose();
-                    _port = null;
+                    lock (ReceivedLock)
+                        _port = null;
                 }
                 catch
                 {
@@ -166,8 +172,11 @@ namespace QFWizard
 
                                     _port.WriteTimeout = 200;
                                     _port.DataReceived += _port_DataReceived;
-                                    ReceivedData = "";
-                                    ReceivedIndex = 0;
+                                    lock (ReceivedLock)
+                                    {
+                                        ReceivedData = "";
+                                        ReceivedIndex = 0;
+                                    }
                                     if (PortName == "COM3")
                                     {
                                         ReceivedIndex = 0;
@@ -233,8 +242,11 @@ namespace QFWizard
                   // terminal board.
                   // NOTE: This is necessary as sometimes the USB port can silently disconnect (USB not infallible), 
                   // when this happens we may not receive a dissconnect event, so will think the program job hasn't been successful
-                  ReceivedData = "";
-                    ReceivedIndex = 0;
+                    lock (ReceivedLock)
+                    {
+                        ReceivedData = "";
+                        ReceivedIndex = 0;
+                    }
                     bool Fail = false;
                     try
                     {
@@ -275,6 +287,7 @@ namespace QFWizard
 
         private void _port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
+            lock (ReceivedLock)
             if (_port != null && _port.IsOpen)
             {
                 String t = _port.ReadExisting();
@@ -283,8 +296,7 @@ namespace QFWizard
                 while (ReceivedIndex < ReceivedData.Length)
                 {
                     // Walks the prompt key one char at a time over the unscanned data; a mismatch
-                    // resets the key position, so the matcher only restarts at the current char
-                    // and can miss a key that begins inside a partial match.
+                    // resets the key position, to one when the mismatching char starts the key.
                     if (ReceivedData[ReceivedIndex++] == Key[KeyIndex++])
                     {
                         if (KeyIndex >= Key.Length)
@@ -319,7 +331,7 @@ namespace QFWizard
                         }
                     }
                     else
-                        KeyIndex = 0;
+                        KeyIndex = ReceivedData[ReceivedIndex - 1] == Key[0] ? 1 : 0;
                 }
             }
         }

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the JTAG programmer, a device these machines lack.
 
-    python3 stubs/programmer.py /dev/ttyUSB0 [--password PW]
+    python3 stubs/programmer.py /dev/ttyUSB0 [--password PW] [--blank-line]
 
 makes a pseudo-terminal in raw mode, links its device at the given path and serves the
 programmer's console there until stopped. On standard output it reports each line once it has
@@ -37,9 +37,10 @@ def crc16(data):
 
 
 class Programmer:
-    def __init__(self, fd, password):
+    def __init__(self, fd, password, blank_line):
         self.fd = fd
         self.password = password
+        self.blank_line = blank_line
         self.locked = password is not None
         self.partitions = []
         self.recording = None
@@ -74,7 +75,7 @@ class Programmer:
                     self.send(b"\b \b")
             elif char == b"\r":
                 self.send(b"\r\n")
-                replies = self.answer(line.strip())
+                replies = self.answer(line.strip()) or ([""] if self.blank_line else [])
                 self.send(b"".join(reply.encode() + b"\r\n" for reply in replies) + PROMPT)
                 report("received: " + line.strip())
                 line = ""
@@ -159,6 +160,7 @@ def main():
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     parser.add_argument("path", help="where to link the port, e.g. /dev/ttyUSB0")
     parser.add_argument("--password", help="start locked with this password")
+    parser.add_argument("--blank-line", action="store_true", help="answer a line that has no reply with a blank line")
     args = parser.parse_args()
     master, slave = pty.openpty()
     tty.setraw(slave)
@@ -168,7 +170,7 @@ def main():
     signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     try:
         report("serving on " + args.path)
-        Programmer(master, args.password).serve()
+        Programmer(master, args.password, args.blank_line).serve()
     except KeyboardInterrupt:
         pass
     finally:

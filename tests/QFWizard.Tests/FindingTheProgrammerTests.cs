@@ -13,7 +13,7 @@ public class FindingTheProgrammerTests
     {
         int Connected = 0, Disconnected = 0;
         T Port;
-        using (new StandInProgrammer())
+        using (new StandInProgrammer("--blank-line"))
         {
             Port = Create();
             Subscribe(Port, () => Connected++, () => Disconnected++);
