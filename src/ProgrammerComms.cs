@@ -223,7 +223,7 @@ namespace QFWizard
 										CommandListString = "";
 										for (CommandListIndex = 0; CommandListIndex < CommandList.Length - 1; CommandListIndex++)
 											CommandListString += CommandList[CommandListIndex] + "\r\n";
-										CommandListString += tmp[index].ToString() + tmp[index];
+										CommandListString += tmp[index].ToString();
 										VisibleChars = "";
 										SetConsoleText(CommandListString, true);
 										CRIndex = 0;
@@ -234,10 +234,14 @@ namespace QFWizard
 								{
 									// A backspace followed by a space drops that space and one
 									// more character, so a backspace-space-backspace echo erases
-									// one character once. Only text after the last "[NO MEDIA]>"
-									// is shortened, so the prompt cannot be erased.
+									// one character once. Characters still pending from this read
+									// are shown first, so the erase reaches them. Only text after
+									// the last "[NO MEDIA]>" is shortened, so the prompt cannot be
+									// erased.
 									if (tmp[index] == 0x08)
 									{
+										AppendConsoleText(VisibleChars, true);
+										VisibleChars = "";
 										if (tmp.Length - 1 > index)
 										{
 											if (tmp[index + 1] == ' ')
@@ -268,9 +272,9 @@ namespace QFWizard
 							}
 							ReceivedData += tmp[index];
 						}
-						// Invoke rather than BeginInvoke makes sure TextBoxString is updated
-						// before the next chunk is handled.
-						AppendConsoleText(VisibleChars, true);
+						// BeginInvoke, not Invoke: closing the console closes the port on the UI
+						// thread, which waits for this handler to return.
+						AppendConsoleText(VisibleChars, false);
 						return;
 					}
 					if (AppendReceivedDataToTextBox)
@@ -288,9 +292,10 @@ namespace QFWizard
                                 // Matches Key incrementally across calls. KeyIndex counts
                                 // consecutive matched characters and ReceivedIndex marks how far
                                 // ReceivedData has been scanned, so a prompt split between two
-                                // reads is still found. A mismatch restarts the count at zero.
+                                // reads is still found. A mismatch restarts the count, at one
+                                // when the mismatching character starts the key.
                                 if (ReceivedData[ReceivedIndex++] != Key[KeyIndex++])
-                                    KeyIndex = 0;
+                                    KeyIndex = ReceivedData[ReceivedIndex - 1] == Key[0] ? 1 : 0;
                                 else 
                                     if (KeyIndex >= Key.Length)
                                     {
@@ -518,9 +523,12 @@ namespace QFWizard
                                             SixReceived.Reset();
                                             // State and events are reset before the xmodem command
                                             // is written, so the receiver's 'C' request cannot
-                                            // arrive before the handler is looking for it.
+                                            // arrive before the handler is looking for it. The
+                                            // command's echo is skipped, so a 'C' in the file name
+                                            // does not count as that request.
                                             ReceiveEventState = eReceiveEventState.C;
                                             OutString = "xmodem " + BaudRate.ToString() + " " + device.FileName + "\r\n";
+                                            ReceivedIndex = OutString.Length;
                                             ProgrammerPort.Write(OutString);
                                             Thread.Sleep(SlowDelay);
                                             ProgrammerPort.ReadExisting();
@@ -610,7 +618,8 @@ namespace QFWizard
                                                 Result = "XModem Ack Timed Out!";
                                                 return;
                                             }
-                                            ReceivedData = "";
+                                            // ReceivedData keeps what came with the ACK, which can
+                                            // hold the success text, and is scanned again.
                                             ReceivedIndex = 0;
                                             // The prompt matcher is reused with another Key. Key
                                             // must be restored to the prompt on both the timeout
@@ -621,7 +630,7 @@ namespace QFWizard
                                             // PerformDialog relies on because it never sets
                                             // ReceiveEventState itself.
                                             ReceiveEventState = eReceiveEventState.NEW_PROMPT;
-                                            if (!NewPromptReceived.WaitOne(4000))
+                                            if (!ReceivedData.Contains(Key) && !NewPromptReceived.WaitOne(4000))
                                             {
                                                 Key = "\r\n[NO MEDIA]>";
                                                 ReceivedData = "";

@@ -124,8 +124,14 @@ class Programmer:
         return ["Error: unknown command '" + words[0] + "'"]
 
     def receive(self, partition, name):
-        """XModem-CRC receiver: 'C' once a second until the first block, then ACK or NAK each."""
+        """XModem-CRC receiver: once ready it drops what came before and asks with 'C', once a second
+        until the first block, then ACKs or NAKs each; the ACK of the EOT comes with its reply."""
         data, expected, errors = b"", 1, 0
+        time.sleep(0.5)
+        while select.select([self.fd], [], [], 0)[0]:
+            os.read(self.fd, 4096)
+        self.pending = b""
+        self.send(b"C")
         while errors < 10:
             start = self.read(1, 1)
             if not start:
@@ -135,7 +141,6 @@ class Programmer:
                     errors += 1
                 continue
             if start[0] == EOT:
-                self.send(bytes([ACK]))
                 break
             if start[0] != SOH:
                 continue
@@ -150,10 +155,9 @@ class Programmer:
                 self.send(bytes([NAK]))
         else:
             return "File Transfer Failed"
-        time.sleep(0.5)
         self.partitions[partition] = (name, data)
         report("stored: partition %d %s %d bytes sha256 %s" % (partition, name, len(data), hashlib.sha256(data).hexdigest()))
-        return "File Transfer Successful"
+        return chr(ACK) + "File Transfer Successful"
 
 
 def main():

@@ -33,6 +33,24 @@ public class ProgrammerCommsTests
         }
     }
 
+    [Fact]
+    public void ConsoleCarriageReturnRewritesTheLastLine()
+    {
+        using (var Device = new RawDevice())
+        {
+            var Program = new RunningProgram(StandInProgrammer.Path);
+            var Form = RunningProgram.WaitForForm<ProgrammerComms>();
+            RunningProgram.WaitUntil(() => RunningProgram.Text(Form.ConsoleTextBox).Contains("Detected!"));
+            Device.Send("\r\n[NO MEDIA]>program\r\n10%");
+            RunningProgram.WaitUntil(() => RunningProgram.Text(Form.ConsoleTextBox).EndsWith("10%"));
+            Device.Send("\r50%");
+            RunningProgram.WaitUntil(() => RunningProgram.Text(Form.ConsoleTextBox).EndsWith("50%"));
+            Assert.EndsWith("[NO MEDIA]>program\r\n50%", RunningProgram.Text(Form.ConsoleTextBox));
+            Form.Invoke(new Action(Form.Close));
+            Assert.Equal(0, Program.WaitForExit());
+        }
+    }
+
     public static ConfigurationFile ReadExample()
     {
         using (var Reader = File.OpenRead(Example))
@@ -61,6 +79,29 @@ public class ProgrammerCommsTests
             Assert.Equal(RecordedSequence(Config), Programmer.WaitFor("recorded: "));
             Assert.Equal(0, Program.WaitForExit());
             Assert.Equal("Configuration Complete!", Program.Output.ToString().Trim());
+        }
+    }
+
+    [Fact]
+    public void ConfigurationRunFindsThePromptAfterABlankLine()
+    {
+        using (new StandInProgrammer("--blank-line"))
+            Assert.Equal(0, new RunningProgram(StandInProgrammer.Path, Example).WaitForExit());
+    }
+
+    [Fact]
+    public void UploadWaitsForTheReceiverWhenTheFileNameHoldsAC()
+    {
+        var Config = ReadExample();
+        Config.Devices[0].FileName = "Core.dat";
+        string ConfigPath = Path.GetTempFileName();
+        using (var Writer = File.Create(ConfigPath))
+            new XmlSerializer(typeof(ConfigurationFile)).Serialize(Writer, Config);
+        using (var Programmer = new StandInProgrammer())
+        {
+            var Program = new RunningProgram(StandInProgrammer.Path, ConfigPath);
+            Assert.Equal(0, Program.WaitForExit());
+            Assert.StartsWith("stored: partition 0 Core.dat 384 bytes", Programmer.WaitFor("stored: "));
         }
     }
 

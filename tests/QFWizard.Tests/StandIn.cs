@@ -63,6 +63,44 @@ sealed class StandInProgrammer : IDisposable
     }
 }
 
+/// <summary>A bare device on a pty linked at StandInProgrammer.Path: it answers nothing, and Send writes to the program.</summary>
+sealed class RawDevice : IDisposable
+{
+    const string Script = @"import os, pty, sys, tty
+master, slave = pty.openpty()
+tty.setraw(slave)
+os.symlink(os.ttyname(slave), sys.argv[1])
+print('ready', flush=True)
+for line in sys.stdin:
+    os.write(master, bytes.fromhex(line))
+os.remove(sys.argv[1])
+";
+    readonly Process Process;
+
+    public RawDevice()
+    {
+        string File = System.IO.Path.GetTempFileName();
+        System.IO.File.WriteAllText(File, Script);
+        Process = Process.Start(new ProcessStartInfo("python3", File + " " + StandInProgrammer.Path)
+        {
+            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+        });
+        Process.StandardOutput.ReadLine();
+    }
+
+    public void Send(string Text)
+    {
+        Process.StandardInput.WriteLine(BitConverter.ToString(System.Text.Encoding.ASCII.GetBytes(Text)).Replace("-", ""));
+        Process.StandardInput.Flush();
+    }
+
+    public void Dispose()
+    {
+        Process.StandardInput.Close();
+        Process.WaitForExit(5000);
+    }
+}
+
 /// <summary>The program's own start, Main, run with arguments on a UI thread of its own.</summary>
 sealed class RunningProgram
 {
